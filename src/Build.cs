@@ -1,5 +1,4 @@
 using core.nuke;
-using core.nuke.Extensions;
 using core.nuke.Tools;
 using LibGit2Sharp;
 using Nuke.Common;
@@ -25,8 +24,6 @@ using Nuke.Common.Tools.Git;
 using Nuke.Common.Tools.DotNet;
 using Nuke.Common.Tools.Slack;
 using Nuke.Common.Tools.Teams;
-using Nuke.Common.Tools.AzureDevOps;
-using core.nuke.Gitlab.Tools;
 using System.Security.Cryptography;
 
 class Build : NukeBuild
@@ -46,7 +43,7 @@ class Build : NukeBuild
     [PathVariable("Updater.UploadTool")] private readonly Tool UploadTool;
     [PathVariable("Eazfuscator.NET")] private readonly Tool EazFuscator;
     [PathVariable("TortoiseGitProc")] private readonly Tool TortoiseGit;
-    [LocalPath("C:\\Program Files (x86)\\NSIS\\makensis.exe")] private readonly Tool NSIS;
+    [LocalPath("C:\\Program Files (x86)\\NSIS\\makensis.exe", "/usr/bin/makensis")] private readonly Tool NSIS;
     [PathVariable("docker")] private readonly Tool Docker;
 
     private GitVersion gitVersion;
@@ -79,10 +76,10 @@ class Build : NukeBuild
 
     Target LogNukeVersion => _ => _.Executes(() =>
     {
-        Version nukeVersion = typeof(NukeBuild).Assembly.GetName().Version;
+        System.Version nukeVersion = typeof(NukeBuild).Assembly.GetName().Version;
         Log.Information($"Nuke Version: {nukeVersion}");
 
-        Version nukeCoreVersion = typeof(BuildSettings).Assembly.GetName().Version;
+        System.Version nukeCoreVersion = typeof(BuildSettings).Assembly.GetName().Version;
         Log.Information($"Nuke Core Version: {nukeCoreVersion}");
     });
 
@@ -151,7 +148,7 @@ class Build : NukeBuild
 
                 Log.Information("Use GitVersion Default Config");
 
-                (gitVersion, _) = GitVersionTasks.GitVersion();
+                gitVersion = GitVersionTasks.GitVersion().Result;
                 // versionInfo is filled only here, so every target that reads it must depend on
                 // Version, directly or through Compile.
                 versionInfo = VersionCalculator.FromGitVersionResult(gitVersion);
@@ -182,7 +179,7 @@ class Build : NukeBuild
                 .SetOutDir(OutputDirectory / "bin")
                 .SetTargets("Rebuild")
                 .SetRestore(false)
-                .SetMSBuildPlatform(MSBuildPlatform.x86)
+                .SetMSBuildPlatform(EnvironmentInfo.IsWin ? MSBuildPlatform.x86 : null)
                 .SetConfiguration(Configuration)
                 .SetVerbosity(MSBuildVerbosity.Minimal)
                 .SetMaxCpuCount(Environment.ProcessorCount)
@@ -250,7 +247,7 @@ class Build : NukeBuild
                 // "myapp_1.2.3.exe". PushInstaller reads this field, so it is set only when
                 // PackInstaller runs in the same invocation.
                 packageFile = Path.Combine(InstallerPackageDirectory, $"{buildSettings.Solution.ToLower()}_{versionInfo.PackageVersion}.exe");
-                NSIS.Invoke($"/DOUTFILE=\"{packageFile}\" /DVERSION={versionInfo.PackageVersion} {installScript}");
+                NSIS.Invoke($"-DOUTFILE=\"{packageFile}\" -DVERSION={versionInfo.PackageVersion} {installScript}");
 
                 const string MANIFEST_FILE_EXTENSION_WITHOUT_DOT = "json";
                 // The manifest sits next to the installer with the same base name, e.g.
