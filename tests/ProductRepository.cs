@@ -24,7 +24,7 @@ public sealed class ProductRepository : IDisposable
         Write("App/Class.cs", "public class Class { }");
         Write(".gitignore", ".nuke/temp/\n.nuke/build.schema.json\nbin/\nobj/\noutput/\nAssemblyVersionInfo.cs\n");
         if (buildSettings != null)
-            Write("buildSettings.json", buildSettings.Replace("TEMP", Temp.Replace('\\', '/')));
+            Write("buildSettings.json", buildSettings.Replace("TEMP", Temp));
         Run("dotnet", "new sln --format sln -n App");
         Run("dotnet", "sln add --in-root App/App.csproj");
         Run("git", $"init -q --bare {Origin}");
