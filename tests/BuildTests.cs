@@ -20,7 +20,6 @@ public class BuildTests
     {
         using var product = new ProductRepository(NuGetSettings);
         Directory.CreateDirectory(Path.Combine(product.Temp, "feed"));
-        Directory.CreateDirectory(Path.Combine(product.Root, "output"));
         product.Write("output/stale.txt", "");
 
         var (exitCode, output) = product.Build();
@@ -32,8 +31,9 @@ public class BuildTests
         Assert.False(File.Exists(Path.Combine(product.Root, "output/stale.txt")));
         Assert.True(File.Exists(Path.Combine(product.Temp, "feed/App.0.0.1-1.nupkg")));
         Assert.Equal("0.0.1.0", FileVersionInfo.GetVersionInfo(Path.Combine(product.Root, "output/bin/App.dll")).FileVersion);
-        Assert.Contains("refs/heads/main", product.Run("git", $"ls-remote {product.Origin}").Output);
-        Assert.Contains("refs/tags/0.0.1-1", product.Run("git", $"ls-remote {product.Origin}").Output);
+        string remote = product.Run("git", $"ls-remote {product.Origin}").Output;
+        Assert.Contains("refs/heads/main", remote);
+        Assert.Contains("refs/tags/0.0.1-1", remote);
         Assert.Equal("", product.Run("git", "status --porcelain").Output);
     }
 
@@ -41,7 +41,6 @@ public class BuildTests
     public void Push_OfInstallerProduct_BuildsInstallerWithManifestAndUploadsIt()
     {
         using var product = new ProductRepository(InstallerSettings);
-        Directory.CreateDirectory(Path.Combine(product.Root, "installer"));
         product.Write("installer/installer.nsi", InstallerScript);
         product.Commit();
 
@@ -91,7 +90,6 @@ public class BuildTests
     public void Build_WithoutBuildSettings_StopsBeforeAnyTargetRuns()
     {
         using var product = new ProductRepository(null);
-        Directory.CreateDirectory(Path.Combine(product.Root, "output"));
         product.Write("output/stale.txt", "");
 
         var (exitCode, output) = product.Build();

@@ -16,8 +16,6 @@ public sealed class ProductRepository : IDisposable
 
     public ProductRepository(string buildSettings)
     {
-        Directory.CreateDirectory(Path.Combine(Root, ".nuke"));
-        Directory.CreateDirectory(Path.Combine(Root, "App"));
         Write(".nuke/parameters.json", "{ \"Solution\": \"App.sln\" }");
         Write("App/App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework>" +
                                 "<GenerateAssemblyInfo>false</GenerateAssemblyInfo></PropertyGroup></Project>");
@@ -35,7 +33,12 @@ public sealed class ProductRepository : IDisposable
         Commit();
     }
 
-    public void Write(string path, string contents) => File.WriteAllText(Path.Combine(Root, path), contents);
+    public void Write(string path, string contents)
+    {
+        string file = Path.Combine(Root, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, contents);
+    }
 
     public void Commit()
     {
