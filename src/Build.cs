@@ -68,7 +68,7 @@ class Build : NukeBuild
                         Regex.Match(GitRepository.Branch, "^[Dd]ev(elop)?(ment)?[-/#]?")
                             .Success || // create Build of Dev Branch
                         Regex.Match(GitRepository.Branch, "^[Ff]eat(ure)?[-/#]?").Success ||
-                        Regex.Match(GitRepository.Branch, "^([Bb]ug)?([Ff]ix)&[-/#]?|^([Hh]hot)?([Ff]ix)&[-/#]?||^[Bb]ug&[-/#]?").Success)
+                        Regex.Match(GitRepository.Branch, "^([Bb]ug)?([Ff]ix)[-/#]?|^([Hh]ot)?([Ff]ix)[-/#]?|^[Bb]ug[-/#]?").Success)
         .Executes
         (
             () => Log.Information($"Check Git Branch Name [{GitRepository.Branch}]: Success")
@@ -229,7 +229,7 @@ class Build : NukeBuild
 
                 if (!File.Exists(installScript))
                 {
-                    Log.Error("Installer Script does not exist at {0}", installScript);
+                    Assert.Fail($"Installer Script does not exist at {installScript}");
                 }
 
                 // The files directory is cleared first so that files from an earlier build never
@@ -423,7 +423,7 @@ class Build : NukeBuild
         Task<bool> processEnd;
         try
         {
-            var process = ProcessTasks.StartProcess("docker", $"login {registryUrl}", logInvocation: true, logOutput:true);
+            using var process = ProcessTasks.StartProcess("docker", $"login {registryUrl}", logInvocation: true, logOutput:true);
             processEnd = Task.Run(() => process.WaitForExit());
 
             // WhenAny races the wait against a 2000 ms delay. ExitCode is read only after the

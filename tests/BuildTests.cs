@@ -87,6 +87,18 @@ public class BuildTests
     }
 
     [Fact]
+    public void CheckGitBranch_AcceptsOnlyTheNamedBranchKinds()
+    {
+        using var product = new ProductRepository(NuGetSettings);
+
+        product.Run("git", "checkout -q -b release/1");
+        Assert.NotEqual(0, product.Build("CheckGitBranch").ExitCode);
+        product.Run("git", "checkout -q -b hotfix/1");
+        var (exitCode, output) = product.Build("CheckGitBranch");
+        Assert.True(exitCode == 0, output);
+    }
+
+    [Fact]
     public void Build_WithoutBuildSettings_StopsBeforeAnyTargetRuns()
     {
         using var product = new ProductRepository(null);
