@@ -287,14 +287,14 @@ class Build : NukeBuild
             .DependsOn(PackNuGet)
             .Executes(() =>
             {
-                NuGetProperties NuGetProperties = buildSettings.Target as NuGetProperties;
+                NuGetProperties nuGetProperties = buildSettings.Target as NuGetProperties;
                 
                 NugetDirectory.GlobFiles("*.nupkg").ForEach(x =>
                 {
                     DotNetTasks.DotNetNuGetPush(settings => settings
                         .SetTargetPath(x)
-                        .SetSource(NuGetProperties.Url)
-                        .SetApiKey(NuGetProperties.ApiKey));
+                        .SetSource(nuGetProperties.Url)
+                        .SetApiKey(nuGetProperties.ApiKey));
                 });
             });
     };
