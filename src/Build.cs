@@ -249,10 +249,9 @@ class Build : NukeBuild
                 packageFile = Path.Combine(InstallerPackageDirectory, $"{buildSettings.Solution.ToLower()}_{versionInfo.PackageVersion}.exe");
                 NSIS.Invoke($"-DOUTFILE=\"{packageFile}\" -DVERSION={versionInfo.PackageVersion} {installScript}");
 
-                const string MANIFEST_FILE_EXTENSION_WITHOUT_DOT = "json";
                 // The manifest sits next to the installer with the same base name, e.g.
                 // "myapp_1.2.3.json".
-                var packageJsonFile = packageFile.Replace(".exe", "." + MANIFEST_FILE_EXTENSION_WITHOUT_DOT);
+                var packageJsonFile = packageFile.Replace(".exe", ".json");
                 var jsonOut = new PackageManifest()
                 {
                     Name = buildSettings.Solution,
